@@ -71,4 +71,10 @@ internal sealed class NoiseReference {
  }
  internal void Restore(float rate,float[] data) { lock(sync) { Interlocked.Exchange(ref command,0);restored=data;restoredRate=rate;restorePending=true; } }
 }
+/// <summary>
+/// The values of NoiseReference.Status and DisplayStatus.
+/// </summary>
+internal static class NoiseProfileStatus {
+ internal const int Empty=0,Capturing=1,Learned=2;
+}
 }

@@ -157,7 +157,10 @@ namespace ZenraNor {
         /// pointer lead back to this object, and Prepare runs at the default 44100 Hz rate.
         /// </summary>
         internal unsafe VstPlugin(IntPtr hostPtr) {
-            host = (Dispatch)Marshal.GetDelegateForFunctionPointer(hostPtr, typeof(Dispatch));
+            // Mono hands back the host's own delegate for a pointer made from one, whatever its
+            // type, so such a delegate is bound through its Invoke.
+            Delegate given = Marshal.GetDelegateForFunctionPointer(hostPtr, typeof(Dispatch));
+            host = given as Dispatch ?? (Dispatch)Delegate.CreateDelegate(typeof(Dispatch), given, "Invoke");
             if (host(IntPtr.Zero, 1, 0, IntPtr.Zero, IntPtr.Zero, 0) == IntPtr.Zero) return;
             dispatch = DispatchSafely;
             setter = delegate (IntPtr effect, int index, float value) { Set(index, value); };
