@@ -484,6 +484,59 @@ namespace ZenraNor
         }
 
         /// <summary>
+        /// Runs each sample through noise reduction, restoration and pitch correction, then hands
+        /// every block of at most BufferSize frames to the vocal chain with the pitch stage's
+        /// aligned dry signal as the original. A null input reads as silence and a null output is
+        /// skipped; the meters report the maxima over the blocks.
+        /// </summary>
+        internal unsafe void Process(float* inL, float* inR, float* outL, float* outR, int frames,
+            float[] target, MagicAnalysis magic, out float reduction, out float deEss, out float peak,
+            bool accumulate, float tempo)
+        {
+            reduction = deEss = peak = 0.0f;
+            SpectralNoise.Mode noiseMode = SpectralNoise.ModeAt(target[SpectralNoise.ModeParameter]);
+            PitchCorrection.Mode pitchMode = PitchCorrection.ModeAt(target[PitchCorrection.ModeParameter]);
+            // The retune time in milliseconds becomes a per-sample smoothing coefficient.
+            float response = 1.0f - (float)Math.Exp(
+                -1.0 / (PitchCorrection.SpeedMs(target[9], pitchMode) / 1000.0 * rate));
+            int key = PitchCorrection.KeyIndex(target[10]);
+            bool autoKey = target[PitchCorrection.AutoParameter] >= 0.5f;
+            // UpdateTarget compares the tolerance in semitones.
+            float tolerance = PitchCorrection.ToleranceCents(target[PitchCorrection.ToleranceParameter]) / 100.0f;
+            int guide = PitchCorrection.GuideAt(target[PitchCorrection.GuideParameter]);
+            for (int offset = 0; offset < frames; offset += BufferSize)
+            {
+                int count = Math.Min(BufferSize, frames - offset);
+                for (int n = 0; n < count; ++n)
+                {
+                    float l = inL == null ? 0.0f : Sanitize(inL[offset + n]);
+                    float r = inR == null ? 0.0f : Sanitize(inR[offset + n]);
+                    noise.Step(l, r, target[7], out float dryL, out float dryR,
+                        out float cleanL, out float cleanR, noiseMode);
+                    restoration.Process(ref cleanL, ref cleanR, noiseMode == SpectralNoise.Mode.Restore);
+                    bool newPitch = pitch.Step(cleanL, cleanR, dryL, dryR, target[8], response, target[9],
+                        key, magic != null, autoKey, out alignedL[n], out alignedR[n],
+                        out intermediateL[n], out intermediateR[n], target[PitchCorrection.HumanizeParameter],
+                        tolerance, pitchMode, guide);
+                    if (magic != null)
+                        magic.Add((l + r) * 0.5f, rate, lowStep, highStep, newPitch, pitch.Frequency,
+                            Math.Max(Math.Abs(l), Math.Abs(r)), pitch.Confidence);
+                }
+                float blockReduction, blockDeEss, blockPeak;
+                fixed (float* sourceL = intermediateL, sourceR = intermediateR,
+                    originalL = alignedL, originalR = alignedR)
+                {
+                    vocal.Process(sourceL, sourceR, outL == null ? null : outL + offset,
+                        outR == null ? null : outR + offset, count, target, out blockReduction,
+                        out blockDeEss, out blockPeak, originalL, originalR, accumulate, tempo);
+                }
+                reduction = Math.Max(reduction, blockReduction);
+                deEss = Math.Max(deEss, blockDeEss);
+                peak = Math.Max(peak, blockPeak);
+            }
+        }
+
+        /// <summary>
         /// Replaces NaN or infinity with silence so one bad sample cannot spread through the
         /// stateful stages.
         /// </summary>
