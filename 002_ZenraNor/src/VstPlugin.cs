@@ -575,7 +575,7 @@ namespace ZenraNor {
                 case 6: case 11: case 12: case 13: return "";
                 case 25: return "dB";
                 case 9: case 26: case 27: return "ms";
-                case 10: case 16: case 18: return "";
+                case 10: case 16: case 18: case 31: case 32: case 40: return "";
                 case 20: return "s";
                 case 22: return "cents";
                 case 33: return "dB";
