@@ -72,6 +72,31 @@ namespace ZenraNor.Tests {
         }
 
         /// <summary>
+        /// The frequency of a sine from its upward zero crossings between two times.
+        /// </summary>
+        static double Frequency(float[] signal, double from, double to) {
+            double first = 0, last = 0; int count = 0;
+            for (int n = (int)(from * TestHost.Rate); n < to * TestHost.Rate; n++) {
+                if (signal[n - 1] >= 0 || signal[n] < 0) continue;
+                double at = n - 1 + signal[n - 1] / (signal[n - 1] - signal[n]);
+                if (count++ == 0) first = at; else last = at;
+            }
+            return (count - 1) * TestHost.Rate / (last - first);
+        }
+
+        [Fact]
+        public void PitchCorrectionPullsASharpNoteToItsSemitone() {
+            TestHost host = TestHost.Open();
+            host.Set(8, 1); host.Set(9, 1);
+            host.Resume();
+            double hz = 220 * Math.Pow(2, 0.3 / 12);
+            float[] tone = Enumerable.Range(0, TestHost.Rate * 2).Select(n => 0.3f * (float)Math.Sin(2 * Math.PI * hz * n / TestHost.Rate)).ToArray();
+            float[] output = host.Run(tone)[0];
+            Assert.InRange(Frequency(tone, 1, 1.5), 223.5, 224.5);
+            Assert.InRange(Frequency(output, 1, 1.5), 219, 221);
+        }
+
+        /// <summary>
         /// The sample at which the first echo of a click peaks, with the effects fully up.
         /// </summary>
         static int EchoAt(bool sync, double tempo) {
