@@ -142,18 +142,23 @@ namespace ZenraNorHost {
                 Console.WriteLine("Delay: " + view.Delay + " samples; program: " + Text(5, 0));
                 for (int i = 0; i < view.Parameters; i++)
                     Console.WriteLine("{0,2} {1,-8} {2} {3}", i, Text(8, i), Text(7, i), Text(6, i));
-            } else ShowEditor(input, rate);
-            if (options.ContainsKey("--save")) {
-                IntPtr address = Marshal.AllocHGlobal(IntPtr.Size);
-                int size = (int)Dispatch(23, 0, 0, address);
-                byte[] state = new byte[size];
-                Marshal.Copy(Marshal.ReadIntPtr(address), state, 0, size);
-                File.WriteAllBytes(options["--save"], state);
-                Marshal.FreeHGlobal(address);
-            }
-            if (args[1] == "editor") Dispatch(15);
+                Save(options);
+            } else ShowEditor(input, rate, options);
             Dispatch(1);
             return 0;
+        }
+
+        /// <summary>
+        /// With --save, stores the plug-in's state chunk in that file.
+        /// </summary>
+        static void Save(Dictionary<string, string> options) {
+            if (!options.ContainsKey("--save")) return;
+            IntPtr address = Marshal.AllocHGlobal(IntPtr.Size);
+            int size = (int)Dispatch(23, 0, 0, address);
+            byte[] state = new byte[size];
+            Marshal.Copy(Marshal.ReadIntPtr(address), state, 0, size);
+            File.WriteAllBytes(options["--save"], state);
+            Marshal.FreeHGlobal(address);
         }
 
         static float[][] Read(string path, out int rate) {
@@ -186,9 +191,10 @@ namespace ZenraNorHost {
 
         /// <summary>
         /// The editor in a window sized from its rect, while the file loops through the effect on a
-        /// background thread in blocks timed like playback; closing the window ends both.
+        /// background thread in blocks timed like playback; closing the window ends both, saves and
+        /// closes the editor while its window still stands.
         /// </summary>
-        static void ShowEditor(float[][] input, int rate) {
+        static void ShowEditor(float[][] input, int rate, Dictionary<string, string> options) {
             IntPtr address = Marshal.AllocHGlobal(IntPtr.Size);
             Dispatch(13, 0, 0, address);
             IntPtr rect = Marshal.ReadIntPtr(address);
@@ -215,7 +221,7 @@ namespace ZenraNorHost {
             System.Windows.Forms.Timer idle = new System.Windows.Forms.Timer { Interval = 50 };
             idle.Tick += delegate { Dispatch(19); };
             window.Load += delegate { Dispatch(14, 0, 0, window.Handle); audio.Start(); idle.Start(); };
-            window.FormClosing += delegate { idle.Stop(); playing = false; audio.Join(); };
+            window.FormClosing += delegate { idle.Stop(); playing = false; audio.Join(); Save(options); Dispatch(15); };
             Application.Run(window);
         }
     }
