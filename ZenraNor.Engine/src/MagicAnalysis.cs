@@ -18,7 +18,7 @@ internal sealed class MagicAnalysis {
  private double energy, lows, sparkle, syllables, syllableLow, syllableBright;
  private int samples, frames, active, voiced, noteChanges, lastNote, pitchFrames, stableRun, stableFrames;
  private long activeSamples;
- private float minimumPitchError;
+ private float pitchErrorSum;
  private float periodicitySum, motionSum;
  private int motionCount;
  private int brightFrames;
@@ -27,7 +27,7 @@ internal sealed class MagicAnalysis {
  internal bool DetectedMelody { get; private set; }
  internal void Reset() {
   Array.Clear(levels,0,levels.Length); Array.Clear(notes,0,notes.Length); Array.Clear(pitchHistogram,0,pitchHistogram.Length);
-  low=bright=peak=previousMidi=minimumPitchError=Seconds=0; energy=lows=sparkle=syllables=syllableLow=syllableBright=0;
+  low=bright=peak=previousMidi=pitchErrorSum=Seconds=0; energy=lows=sparkle=syllables=syllableLow=syllableBright=0;
   samples=frames=active=voiced=noteChanges=pitchFrames=stableRun=stableFrames=0;
   periodicitySum=motionSum=0; motionCount=0; brightFrames=0;
   Measurements=null; DetectedMelody=false; activeSamples=0; lastNote=-1;
@@ -52,7 +52,7 @@ internal sealed class MagicAnalysis {
     if(lastNote>=0 && Math.Abs(midi-previousMidi)<0.4f) ++stableRun; else stableRun=0;
     if(stableRun>=5) ++stableFrames;
     // The weight shrinks with distance from the nearest semitone: 0.1 semitone off adds 0.9.
-    previousMidi=midi; minimumPitchError+=error; ++voiced; notes[nearest%12]+=1f-error;
+    previousMidi=midi; pitchErrorSum+=error; ++voiced; notes[nearest%12]+=1f-error;
     if(lastNote>=0 && lastNote!=nearest) ++noteChanges;
     lastNote=nearest;
    } else { lastNote=-1; stableRun=0; }
@@ -105,12 +105,12 @@ internal sealed class MagicAnalysis {
   result[3]=Clamp(0.4f-likelyBright*1.6f,0.08f,0.39f);
   // Takes the smaller of the distance from typical level to -17 dB and from peak to -1.5 dB.
   // Clamped, -12 maps to 0 and +7 to about 0.79.
-  float rate=Math.Min(-17f-speech,-1.5f-Db(peak*peak));
-  result[4]=0.5f+Clamp(rate,-12f,7f)/24f;
+  float headroom=Math.Min(-17f-speech,-1.5f-Db(peak*peak));
+  result[4]=0.5f+Clamp(headroom,-12f,7f)/24f;
   result[5]=1f;result[6]=0f;
   result[7]=top-noise>=9f && noise>-67f ? Clamp(0.25f+(noise+67f)*0.022f,0.28f,0.82f) : 0.19f;
   float pitchCoverage=(float)voiced/Math.Max(1,pitchFrames), stableCoverage=(float)stableFrames/Math.Max(1,voiced);
-  float meanError=minimumPitchError/Math.Max(1,voiced);
+  float meanError=pitchErrorSum/Math.Max(1,voiced);
   float melodyScore=VoiceModel.MelodyScore(pitchCoverage,stableCoverage,(float)noteChanges/Math.Max(1,voiced),meanError,periodicitySum/Math.Max(1,voiced),motionSum/Math.Max(1,motionCount));
   bool melodicPhrase=pitchCoverage>=0.18f && voiced>=18 && stableCoverage>=0.26f && melodyScore>=0.58f;
   DetectedMelody=melodicPhrase;
@@ -126,13 +126,13 @@ internal sealed class MagicAnalysis {
   int lower=LowerPitch();
   if(lower>=0) {
    float frequency=(float)(440.0*Math.Pow(2.0,(lower-69)/12.0));
-   float bodyTarget2=Math.Max(40f,0.8f*frequency);
-   result[0]=Math.Min(result[0],(float)(Math.Log(bodyTarget2/40f)/Math.Log(5.0)));
+   float lowNoteTarget=Math.Max(40f,0.8f*frequency);
+   result[0]=Math.Min(result[0],(float)(Math.Log(lowNoteTarget/40f)/Math.Log(5.0)));
   }
   // Reapplies the noise-floor limit, since VoiceTreatment.Suggest may have raised result[7].
   if(top-noise<9f || noise<=-67f) result[7]=Math.Min(0.19f,result[7]);
   // Each unit of result[3] lowers the peak allowance by 9 dB.
-  rate=Math.Min(rate,-1.5f-Db(peak*peak)-9f*result[3]);result[4]=0.5f+Clamp(rate,-12f,7f)/24f;
+  headroom=Math.Min(headroom,-1.5f-Db(peak*peak)-9f*result[3]);result[4]=0.5f+Clamp(headroom,-12f,7f)/24f;
   Measurements=string.Format("Trecho analisado: {0:0.0} s\r\nNível típico: {1:0.0} dBFS RMS\r\nPercentil inferior: {2:0} dBFS RMS\r\nPico de entrada: {3:0.0} dBFS\r\nFrames com nota: {4:P0}\r\nEvidência de melodia: {5}",Seconds,speech,noise,Db(peak*peak),pitchCoverage,melodicPhrase?"suficiente":"insuficiente");
   return true;
  }

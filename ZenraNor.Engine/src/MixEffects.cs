@@ -99,11 +99,11 @@ internal sealed class MixEffects {
    tapBlend=Math.Min(1f,tapBlend+1f/(0.024f*rate));
   }
   // Each echo return is band-limited to roughly 185-4100 Hz before feedback and output.
-  float echoL2=Low(oldestL-Low(oldestL,ref echoBassL,bassTone),ref echoLowL,echoTone);
-  float echoR2=Low(oldestR-Low(oldestR,ref echoBassR,bassTone),ref echoLowR,echoTone);
+  float echoReturnL=Low(oldestL-Low(oldestL,ref echoBassL,bassTone),ref echoLowL,echoTone);
+  float echoReturnR=Low(oldestR-Low(oldestR,ref echoBassR,bassTone),ref echoLowR,echoTone);
   // 65% of each return feeds the opposite channel, so repeats alternate sides.
-  echoL[echoHead]=left+feedback*(0.35f*echoL2+0.65f*echoR2);
-  echoR[echoHead]=right+feedback*(0.35f*echoR2+0.65f*echoL2);
+  echoL[echoHead]=left+feedback*(0.35f*echoReturnL+0.65f*echoReturnR);
+  echoR[echoHead]=right+feedback*(0.35f*echoReturnR+0.65f*echoReturnL);
   if(++echoHead==echoL.Length) echoHead=0;
   // The predelay is read before being overwritten, giving a delay equal to its length, about 23
   // ms.
@@ -120,8 +120,8 @@ internal sealed class MixEffects {
   room[2].Write(evenIn+0.5f*gains[2]*(s1+s2-s3-s4));
   room[3].Write(oddIn+0.5f*gains[3]*(s1-s2-s3+s4));
   // sideVoice cancels in the mono sum.
-  left+=sideVoice+gain*(0.65f*delayMix*echoL2+0.6f*reverbMix*(s1+s2+0.5f*s3-s4));
-  right+=-sideVoice+gain*(0.65f*delayMix*echoR2+0.6f*reverbMix*(s1-s2-0.5f*s3-s4));
+  left+=sideVoice+gain*(0.65f*delayMix*echoReturnL+0.6f*reverbMix*(s1+s2+0.5f*s3-s4));
+  right+=-sideVoice+gain*(0.65f*delayMix*echoReturnR+0.6f*reverbMix*(s1-s2-0.5f*s3-s4));
  }
  private float SignatureSide(float voice,float amount) {
   signatureLine[signatureHead]=Low(voice-Low(voice,ref signatureBass,signatureLow),ref signatureTone,signatureHigh);

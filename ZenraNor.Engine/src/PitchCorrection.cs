@@ -390,9 +390,9 @@ internal sealed class PitchCorrection {
         // Correction needs a nonzero strength, a voiced note and an emitted position that is not
         // before the start of the recording.
         bool hasSignal = tune > 0.0001f && DetectedNote >= 0 && emitted >= 0;
-        float localEnergy = pitchInput[aligned]; float guideEnergy = guide[aligned];
-        broadEnergy += (localEnergy * localEnergy - broadEnergy) * transientStep;
-        lowEnergy += (guideEnergy * guideEnergy - lowEnergy) * transientStep;
+        float broadSample = pitchInput[aligned]; float lowSample = guide[aligned];
+        broadEnergy += (broadSample * broadSample - broadEnergy) * transientStep;
+        lowEnergy += (lowSample * lowSample - lowEnergy) * transientStep;
         // A transient is audible material whose low-pass share is under 16% of its full energy;
         // while it lasts the blend falls in 0.7 ms.
         bool transient = broadEnergy > 2.5e-5f && lowEnergy < broadEnergy * 0.16f;

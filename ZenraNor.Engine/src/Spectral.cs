@@ -268,7 +268,7 @@ namespace ZenraNor
             // Lowest allowed gain: 0.09 at amount 1, 0.545 at amount 0.5.
             float maximumAttenuation = 1.0f - 0.91f * amount;
             float waste = 0.0f;
-            float total_ = 0.0f;
+            float mirroredTotal = 0.0f;
             for (int n = 0; n < bins; ++n)
             {
                 float p = power[n];
@@ -350,7 +350,7 @@ namespace ZenraNor
                 // Both sums run over all size points, so the mirrored halves weigh equally and
                 // their ratio is unaffected.
                 waste += (1.0f - gain * gain) * power[bin];
-                total_ += power[bin];
+                mirroredTotal += power[bin];
                 realL[n] *= gain;
                 imagL[n] *= gain;
                 if (!sameChannel)
@@ -363,7 +363,7 @@ namespace ZenraNor
             // Reduction is the fraction of amplitude removed: all gains at 0.5 leave a quarter of
             // the power, giving 1 - 0.5 = 0.5.
             Reduction = 1.0f - (float)Math.Sqrt((double)Math.Max(0.0f,
-                1.0f - waste / Math.Max(total_, 1e-15f)));
+                1.0f - waste / Math.Max(mirroredTotal, 1e-15f)));
             Fft(realL, imagL, true);
             if (!sameChannel) Fft(realR, imagR, true);
             for (int n = 0; n < size; ++n)

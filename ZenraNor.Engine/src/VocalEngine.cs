@@ -319,11 +319,11 @@ namespace ZenraNor
                 essBand[1].Split(r, out _, out float essR);
                 // The louder channel drives the compressor, ess reference and gate, so both
                 // channels get the same gain.
-                float left = Math.Max(Math.Abs(l), Math.Abs(r));
-                compEnv = Follow(left, compEnv, compAttack, compRelease);
-                compPower = Follow(left * left, compPower, rmsFollow, rmsFollow);
+                float louder = Math.Max(Math.Abs(l), Math.Abs(r));
+                compEnv = Follow(louder, compEnv, compAttack, compRelease);
+                compPower = Follow(louder * louder, compPower, rmsFollow, rmsFollow);
                 essEnv = Follow(Math.Max(Math.Abs(essL), Math.Abs(essR)), essEnv, essAttack, essRelease);
-                essBroad = Follow(left, essBroad, essAttack, essRelease);
+                essBroad = Follow(louder, essBroad, essAttack, essRelease);
 
                 float compAmount = current[1];
                 float essAmount = current[2];
@@ -359,7 +359,7 @@ namespace ZenraNor
                 float airR = HighShelf(r, ref airLowR);
                 gateThreshold = Glide(gateThreshold, gateTarget);
                 parallel = Glide(parallel, target[ParallelParameter]);
-                gateEnvelope = Follow(left, gateEnvelope, gateAttack, gateRelease);
+                gateEnvelope = Follow(louder, gateEnvelope, gateAttack, gateRelease);
                 float gateRatio = Math.Min(1f, gateEnvelope / Math.Max(1e-9f, gateThreshold));
                 // The gate never closes fully: gain bottoms at 0.126, and an envelope at half the
                 // threshold gives 0.126 + 0.874 * 0.25 = 0.345.
@@ -467,11 +467,11 @@ namespace ZenraNor
             internal void Tune(float hz, float q, float rate, float glide = 0f)
             {
                 // Capping at 0.42 of the rate keeps the tangent finite below Nyquist.
-                float oscillator = (float)Math.Tan(Math.PI * Math.Min(hz, .42f * rate) / rate);
+                float warped = (float)Math.Tan(Math.PI * Math.Min(hz, .42f * rate) / rate);
                 k = 1f / q;
-                next1 = 1f / (1f + oscillator * (oscillator + k));
-                next2 = oscillator * next1;
-                next3 = oscillator * next2;
+                next1 = 1f / (1f + warped * (warped + k));
+                next2 = warped * next1;
+                next3 = warped * next2;
                 smoothing = glide;
                 if (glide == 0f)
                 {

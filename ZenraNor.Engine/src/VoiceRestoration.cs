@@ -56,10 +56,10 @@ namespace ZenraNor
             highs += (Math.Max(Math.Abs(leftHigh), Math.Abs(rightHigh)) - highs) * envelope;
             // Example: highs at 0.2 of mids gives 1 - 0.48 = 0.52; at about 0.417 of mids or more,
             // no excitation is added.
-            float role = Math.Max(0f, 1f - 2.4f * highs / Math.Max(.002f, mids));
+            float missingHighs = Math.Max(0f, 1f - 2.4f * highs / Math.Max(.002f, mids));
             // Presence saturates once mids reach about 0.0105.
             float present = Math.Min(1, mids * 95f);
-            float extension = bandwidthAvailable ? .63f * role * present / (.021f + mids) : 0f;
+            float extension = bandwidthAvailable ? .63f * missingHighs * present / (.021f + mids) : 0f;
             l += mix * (Color(left, leftBand, extension) - .68f * left.Rumble);
             r += mix * (Color(right, rightBand, extension) - .68f * right.Rumble);
         }

@@ -485,12 +485,12 @@ namespace ZenraNor {
             HostTempo = targets[18] >= 0.5f ? ReadTempo() : 0;
             // TryEnter keeps the audio thread from waiting on the editor. If magicGate is busy,
             // this block is simply not analysed.
-            float dryPeak, deEssBefore, peak; bool localCapture = capturing && Monitor.TryEnter(magicGate);
+            float reduction, deEss, peak; bool localCapture = capturing && Monitor.TryEnter(magicGate);
             try {
                 engine.Process(inputs == null ? null : inputs[0], inputs == null ? null : inputs[1],
-                    outputs[0], outputs[1], frames, targets, localCapture && capturing ? magic : null, out dryPeak, out deEssBefore, out peak, accumulate, HostTempo);
+                    outputs[0], outputs[1], frames, targets, localCapture && capturing ? magic : null, out reduction, out deEss, out peak, accumulate, HostTempo);
             } finally { if (localCapture) Monitor.Exit(magicGate); }
-            Reduction = dryPeak; DeEss = deEssBefore;
+            Reduction = reduction; DeEss = deEss;
             if (peak >= 1f) Interlocked.Exchange(ref clipped, 1);
             // The meter jumps up to a new peak and otherwise decays by exp(peakRelease * frames),
             // so bigger blocks decay more in one step.
