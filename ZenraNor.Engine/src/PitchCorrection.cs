@@ -408,7 +408,7 @@ internal sealed class PitchCorrection {
             // ratio.
             ratio += (target - ratio) * response;
             if (DetectedNote >= 0) {
-                float desiredPeriod = (float)(rate / tracker.Frequency);
+                float desiredPeriod = rate / tracker.Frequency;
                 float adaptation = mode == Mode.SuperTune ? superTunePeriodStep : periodStep;
                 // The first grain takes the detected period directly; later grains glide toward
                 // it.

@@ -145,7 +145,7 @@ namespace ZenraNor
                 // A square-root periodic Hann is applied at both analysis and synthesis, so the
                 // product is Hann, which sums to 2 over four overlapping frames.
                 window[n] = (float)Math.Sqrt(0.5 - 0.5 * Math.Cos(
-                    2.0 * Math.PI * (double)n / (double)size));
+                    2.0 * Math.PI * n / size));
                 int source = n;
                 int target = 0;
                 // Reverses the low log2(size) bits; with size 256, n = 1 maps to 128.
@@ -160,8 +160,8 @@ namespace ZenraNor
             // Half a circle suffices because the butterfly angle offset*step stays below size/2.
             for (int n = 0; n < (size >> 1); ++n)
             {
-                cos[n] = (float)Math.Cos(2.0 * Math.PI * (double)n / (double)size);
-                sin[n] = (float)Math.Sin(2.0 * Math.PI * (double)n / (double)size);
+                cos[n] = (float)Math.Cos(2.0 * Math.PI * n / size);
+                sin[n] = (float)Math.Sin(2.0 * Math.PI * n / size);
             }
 
             for (int n = 0; n < bins; ++n)
@@ -253,7 +253,7 @@ namespace ZenraNor
             bool voiced = filled == size && energy > 1e-12f;
             // Tonal frame test: the peak must exceed 17 times the mean bin power; with 257 bins,
             // peak 1 and total 10, 257 > 170 passes.
-            bool prominent = peak * (float)bins > total * 17.0f;
+            bool prominent = peak * bins > total * 17.0f;
             // wind measures an energy jump against the running average: a ratio of 5 gives 0.6,
             // and 6.67 or more gives 1. It is computed before recentEnergy absorbs this frame.
             float wind = voiced && warmup > 5 ?
@@ -362,7 +362,7 @@ namespace ZenraNor
 
             // Reduction is the fraction of amplitude removed: all gains at 0.5 leave a quarter of
             // the power, giving 1 - 0.5 = 0.5.
-            Reduction = 1.0f - (float)Math.Sqrt((double)Math.Max(0.0f,
+            Reduction = 1.0f - (float)Math.Sqrt(Math.Max(0.0f,
                 1.0f - waste / Math.Max(mirroredTotal, 1e-15f)));
             Fft(realL, imagL, true);
             if (!sameChannel) Fft(realR, imagR, true);
@@ -371,7 +371,7 @@ namespace ZenraNor
                 int index = (position + n) & mask;
                 // 1/size undoes the unscaled inverse transform, and 0.5 undoes the Hann overlap
                 // sum of 2.
-                float gain = window[n] * (0.5f / (float)size);
+                float gain = window[n] * (0.5f / size);
                 outputL[index] += gain * realL[n];
                 outputR[index] += gain * (sameChannel ? realL[n] : realR[n]);
             }

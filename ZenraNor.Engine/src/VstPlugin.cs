@@ -177,8 +177,8 @@ namespace ZenraNor {
             lifetime = GCHandle.Alloc(this);
             Marshal.WriteInt16(rect, 0, 0);
             Marshal.WriteInt16(rect, 2, 0);
-            Marshal.WriteInt16(rect, 4, (short)558);
-            Marshal.WriteInt16(rect, 6, (short)848);
+            Marshal.WriteInt16(rect, 4, 558);
+            Marshal.WriteInt16(rect, 6, 848);
 
             EffectLayout info = new EffectLayout();
             info.Magic = 0x56737450;
@@ -401,7 +401,7 @@ namespace ZenraNor {
                 magicBefore = new float[parameters.Length];
                 for (int i = 0; i < parameters.Length; i++) magicBefore[i] = Get(i);
                 magicAfter = suggestions;
-                var plan = new System.Text.StringBuilder(magic.Measurements);
+                var plan = new StringBuilder(magic.Measurements);
                 // The plan text is built from the measurements plus a line for each Magic
                 // parameter except switches 5 and 6, showing before, arrow, after and unit.
                 plan.AppendLine().AppendLine().AppendLine("Ajustes aplicados pela Magia");
