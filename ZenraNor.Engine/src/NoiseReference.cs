@@ -1,8 +1,8 @@
 /*
  * Learns a background-noise power spectrum and hands it to callers, mapped to their sample rate
  * and bin count. Toggle and Restore post requests, and Update applies them under a lock. Add
- * averages the frames passed to it while Status is 1, then publishes the result as Status 2;
- * Status 0 means no profile. Use and CopyProfile read the learned profile.
+ * averages the frames passed to it while Status is Capturing, then publishes the result as
+ * Learned; Empty means no profile. Use and CopyProfile read the learned profile.
  */
 using System;
 using System.Threading;
@@ -17,35 +17,36 @@ internal sealed class NoiseReference {
  private readonly float[] mapped=new float[MaxBins];
  private volatile bool restorePending;private float[] restored;private float restoredRate;
  internal volatile int Status;internal volatile float Progress;
- internal bool Processing { get { return Status==1 || Volatile.Read(ref command)!=0 || restorePending; } }
+ internal bool Processing { get { return Status==NoiseProfileStatus.Capturing || Volatile.Read(ref command)!=0 || restorePending; } }
  /// <summary>
- /// A pending capture shows 1, a pending clear 0, and a pending restore 2 when data exists.
+ /// A pending capture shows Capturing, a pending clear Empty, and a pending restore Learned when
+ /// data exists.
  /// </summary>
- internal int DisplayStatus { get { lock(sync) { int pending=Volatile.Read(ref command); return pending==1 ? 1 : pending!=0 ? 0 : restorePending ? (restored==null?0:2) : Status; } } }
+ internal int DisplayStatus { get { lock(sync) { int pending=Volatile.Read(ref command); return pending==1 ? NoiseProfileStatus.Capturing : pending!=0 ? NoiseProfileStatus.Empty : restorePending ? (restored==null?NoiseProfileStatus.Empty:NoiseProfileStatus.Learned) : Status; } } }
  /// <summary>
  /// Starts capture when nothing is shown, otherwise clears.
  /// </summary>
- internal void Toggle() { Interlocked.Exchange(ref command, DisplayStatus==0 ? 1 : 2); }
+ internal void Toggle() { Interlocked.Exchange(ref command, DisplayStatus==NoiseProfileStatus.Empty ? 1 : 2); }
  internal void Update(float rate) {
   // Returns without locking when nothing is pending and the capture rate is unchanged.
-  if(!restorePending && Volatile.Read(ref command)==0 && (Status!=1 || captureRate==rate)) return;
+  if(!restorePending && Volatile.Read(ref command)==0 && (Status!=NoiseProfileStatus.Capturing || captureRate==rate)) return;
   // Does not wait for the lock; the request stays pending for a later call.
   if(!Monitor.TryEnter(sync)) return;
   try {
-   if(restorePending) { learnedRate=restoredRate;learnedBins=restored==null?0:restored.Length;if(learnedBins!=0) Array.Copy(restored,learned,learnedBins);restored=null;seen=0;Progress=learnedBins==0?0:1;Status=learnedBins==0?0:2;++profileRevision;restorePending=false; }
+   if(restorePending) { learnedRate=restoredRate;learnedBins=restored==null?0:restored.Length;if(learnedBins!=0) Array.Copy(restored,learned,learnedBins);restored=null;seen=0;Progress=learnedBins==0?0:1;Status=learnedBins==0?NoiseProfileStatus.Empty:NoiseProfileStatus.Learned;++profileRevision;restorePending=false; }
    int next=Interlocked.Exchange(ref command,0);
    // A rate change during capture starts it over.
-   if(next==2) { learnedRate=learnedBins=seen=0;Progress=0;Status=0;++profileRevision; }
-   else if(next==1 || (Status==1 && captureRate!=rate)) { Array.Clear(accumulated,0,accumulated.Length);captureRate=rate;seen=0;Progress=0;Status=1; }
+   if(next==2) { learnedRate=learnedBins=seen=0;Progress=0;Status=NoiseProfileStatus.Empty;++profileRevision; }
+   else if(next==1 || (Status==NoiseProfileStatus.Capturing && captureRate!=rate)) { Array.Clear(accumulated,0,accumulated.Length);captureRate=rate;seen=0;Progress=0;Status=NoiseProfileStatus.Capturing; }
   }
   finally { Monitor.Exit(sync); }
  }
  internal void Add(float[] power,int framesNeeded) {
-  if(Status!=1) return;
+  if(Status!=NoiseProfileStatus.Capturing) return;
   if(seen<framesNeeded) { for(int i=0;i<power.Length;++i) accumulated[i]+=power[i]; ++seen;Progress=(float)seen/framesNeeded; }
   if(seen<framesNeeded || !Monitor.TryEnter(sync)) return;
   // A pending restore takes precedence over the finished capture.
-  try { if(restorePending) return; for(int i=0;i<power.Length;++i) learned[i]=accumulated[i]/seen; learnedRate=captureRate;learnedBins=power.Length;Status=2;++profileRevision; }
+  try { if(restorePending) return; for(int i=0;i<power.Length;++i) learned[i]=accumulated[i]/seen; learnedRate=captureRate;learnedBins=power.Length;Status=NoiseProfileStatus.Learned;++profileRevision; }
   finally { Monitor.Exit(sync); }
  }
  internal float[] Use(float rate,int bins) {

@@ -260,7 +260,7 @@ namespace ZenraNor
                 Math.Min(1.0f, Math.Max(0.0f, (energy / Math.Max(1e-8f, recentEnergy) - 2.5f) * 0.24f)) : 0.0f;
             if (voiced)
                 recentEnergy = warmup == 0 ? energy : recentEnergy + (energy - recentEnergy) * 0.09f;
-            if (voiced && reference.Status == 1)
+            if (voiced && reference.Status == NoiseProfileStatus.Capturing)
                 reference.Add(power, (int)Math.Ceiling(1.5 * rate / hop));
             float[] fitted = reference.Use(rate, bins);
             if (voiced) warmup = Math.Min(1000, warmup + 1);
