@@ -264,8 +264,8 @@ namespace ZenraNor
             float center, width;
             switch (id)
             {
-                case BodyFreq: center = 320; width = ResonanceQ; break;
-                case PresenceFreq: center = 2600; width = ResonanceQ; break;
+                case BodyFreq: center = 320; width = 3.2f; break;
+                case PresenceFreq: center = 2600; width = 3.2f; break;
                 case EssFreq: center = 6900; width = 1.65f; break;
                 case AirFreq: center = 6500; width = 1.85f; break;
                 default: center = 1300; width = 4.3f; break;
@@ -335,7 +335,7 @@ namespace ZenraNor
                 float ratio = essEnv / Math.Max(essBroad, 1e-4f);
                 // Reduction grows when sibilance dominates the broadband level: a ratio of 0.4
                 // gives (0.4 - 0.09) * 3.2 = 0.99, and the result is held between 0.2 and 1.
-                float focus = Math.Min(1, Math.Max(.2f, (ratio - .09f) * ResonanceQ));
+                float focus = Math.Min(1, Math.Max(.2f, (ratio - .09f) * 3.2f));
                 float essReduction = focus * essAmount * Math.Min(14, Knee(Level(essEnv) + 17 + 25 * essAmount, 4));
                 // Recovery slows as reduction deepens; compGain 0.75 sits halfway between fast and
                 // slow release, and 0.5 or lower uses the slow one.
