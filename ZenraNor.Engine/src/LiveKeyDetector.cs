@@ -42,7 +42,7 @@ internal sealed class LiveKeyDetector {
   foreach(float weight in notes) { if(weight>=3f) ++strong; total+=weight; }
   if(strong<5) return 0;
   int bestKey=0;float best=float.MinValue,second=float.MinValue;
-  for(int key=1;key<25;++key) {
+  for(int key=1;key<PitchCorrection.KeyOptions;++key) {
    // Keys 1-12 score a major third and keys 13-24 a minor third. The result 0 means no key.
    int root=(key-1)%12,third=key<=12 ? 4 : 3;
    float score=notes[root]*0.54f+notes[(root+7)%12]*0.13f+notes[(root+third)%12]*0.08f;

@@ -20,8 +20,12 @@ namespace ZenraNor {
         /// <summary>
         /// Parameters shown as check boxes and as lists; every other one is a slider.
         /// </summary>
-        static readonly int[] Switches = { 6, 11, 12, 13, 18 };
-        static readonly int[] Choices = { 10, 16, 31, 32, 40 };
+        static readonly int[] Switches = {
+            6, VocalEngine.LevelParameter, PitchCorrection.AutoParameter, VocalEngine.PeakParameter, MixEffects.Sync
+        };
+        static readonly int[] Choices = {
+            10, MixEffects.Division, PitchCorrection.ModeParameter, PitchCorrection.GuideParameter, SpectralNoise.ModeParameter
+        };
 
         readonly VstPlugin plugin;
         readonly IntPtr parent;
@@ -165,9 +169,9 @@ namespace ZenraNor {
             List<string> items = new List<string>();
             switch (id) {
                 case 10: for (int key = 0; key < PitchCorrection.KeyOptions; key++) items.Add(PitchCorrection.KeyName(key)); break;
-                case 16: items.AddRange(MixEffects.Patterns); break;
-                case 31: items.AddRange(PitchCorrection.ModeNames); break;
-                case 32:
+                case MixEffects.Division: items.AddRange(MixEffects.Patterns); break;
+                case PitchCorrection.ModeParameter: items.AddRange(PitchCorrection.ModeNames); break;
+                case PitchCorrection.GuideParameter:
                     items.Add("Nenhuma");
                     for (int note = PitchCorrection.GuideFirst; note <= PitchCorrection.GuideLast; note++) items.Add(PitchCorrection.NoteName(note));
                     break;

@@ -122,7 +122,7 @@ namespace ZenraNor {
         /// <summary>
         /// Scratch space for SaveState, sized to the largest profile the chunk can hold.
         /// </summary>
-        readonly float[] profileBuffer = new float[1025];
+        readonly float[] profileBuffer = new float[NoiseReference.MaxBins];
         internal NoiseReference NoiseProfile { get { return engine.Reference; } }
         /// <summary>
         /// Starts from preset 0; each slot is clamped to 0..1 by Set.
@@ -363,7 +363,7 @@ namespace ZenraNor {
                     // Snapshots the current profile into the open group. Only the first snapshot
                     // in a group is kept, and a non-null Noise alone makes EndUndoGroup keep the
                     // entry.
-                    float[] before = new float[1025]; float rate;
+                    float[] before = new float[NoiseReference.MaxBins]; float rate;
                     int count = NoiseProfile.CopyProfile(before, out rate);  // snapshot for Undo
                     if (count != 0 && pendingEdit != null && pendingEdit.Noise == null) {
                         Array.Resize(ref before, count); pendingEdit.Noise = before; pendingEdit.NoiseRate = rate;
@@ -394,10 +394,12 @@ namespace ZenraNor {
                 // Returns false without touching state when the analysis cannot suggest.
                 if (!magic.Suggest(suggestions, ref key)) return false;
                 // Magic never changes a creative intention. Protect switches outside its analysis.
-                suggestions[5] = Get(5); suggestions[6] = Get(6); suggestions[11] = Get(11);
-                suggestions[13] = Get(13);
+                suggestions[5] = Get(5); suggestions[6] = Get(6);
+                suggestions[VocalEngine.LevelParameter] = Get(VocalEngine.LevelParameter);
+                suggestions[VocalEngine.PeakParameter] = Get(VocalEngine.PeakParameter);
                 // When switch 12 is on, the key at index 10 is also kept.
-                suggestions[12] = Get(12); if (suggestions[12] >= 0.5f) suggestions[10] = Get(10);
+                suggestions[PitchCorrection.AutoParameter] = Get(PitchCorrection.AutoParameter);
+                if (suggestions[PitchCorrection.AutoParameter] >= 0.5f) suggestions[10] = Get(10);
                 magicBefore = new float[parameters.Length];
                 for (int i = 0; i < parameters.Length; i++) magicBefore[i] = Get(i);
                 magicAfter = suggestions;
@@ -482,7 +484,7 @@ namespace ZenraNor {
             if (frames <= 0 || outputs == null) return;
             ReadTargets();
             // Tempo is queried only when switch 18 is on; otherwise HostTempo is 0.
-            HostTempo = targets[18] >= 0.5f ? ReadTempo() : 0;
+            HostTempo = targets[MixEffects.Sync] >= 0.5f ? ReadTempo() : 0;
             // TryEnter keeps the audio thread from waiting on the editor. If magicGate is busy,
             // this block is simply not analysed.
             float reduction, deEss, peak; bool localCapture = capturing && Monitor.TryEnter(magicGate);
@@ -539,27 +541,27 @@ namespace ZenraNor {
                 case 0: return VocalEngine.CutHz(value).ToString("0");
                 case 3: return VocalEngine.AirDb(value).ToString("0.0");
                 case 4: return VocalEngine.OutputDb(value).ToString("+0.0;-0.0;0.0");
-                case 23: return VocalEngine.BodyDb(value).ToString("+0.0;-0.0;0.0");
-                case 24: return VocalEngine.PresenceDb(value).ToString("+0.0;-0.0;0.0");
-                case 6: case 11: case 12: case 13: return value >= 0.5f ? "ON" : "OFF";
-                case 18: return value >= 0.5f ? "ON" : "OFF";
-                case 16: return MixEffects.Patterns[MixEffects.Pattern(value)];
-                case 20: return MixEffects.DecaySeconds(value).ToString("0.0");
-                case 22: return PitchCorrection.ToleranceCents(value).ToString();
-                case 25: return value != 0 ? VocalEngine.ExpandDb(value).ToString("0") : "OFF";
-                case 26: return VocalEngine.AttackMs(value).ToString("0.0");
-                case 27: return VocalEngine.ReleaseMs(value).ToString("0");
+                case VocalEngine.BodyParameter: return VocalEngine.BodyDb(value).ToString("+0.0;-0.0;0.0");
+                case VocalEngine.PresenceParameter: return VocalEngine.PresenceDb(value).ToString("+0.0;-0.0;0.0");
+                case 6: case VocalEngine.LevelParameter: case PitchCorrection.AutoParameter: case VocalEngine.PeakParameter: return value >= 0.5f ? "ON" : "OFF";
+                case MixEffects.Sync: return value >= 0.5f ? "ON" : "OFF";
+                case MixEffects.Division: return MixEffects.Patterns[MixEffects.Pattern(value)];
+                case MixEffects.Decay: return MixEffects.DecaySeconds(value).ToString("0.0");
+                case PitchCorrection.ToleranceParameter: return PitchCorrection.ToleranceCents(value).ToString();
+                case VocalEngine.ExpandParameter: return value != 0 ? VocalEngine.ExpandDb(value).ToString("0") : "OFF";
+                case VocalEngine.AttackParameter: return VocalEngine.AttackMs(value).ToString("0.0");
+                case VocalEngine.ReleaseParameter: return VocalEngine.ReleaseMs(value).ToString("0");
                 case 9:
                     // Speed depends on the mode stored at index 31, so the same value can show
                     // different milliseconds.
-                    return PitchCorrection.SpeedMs(value, PitchCorrection.ModeAt(Get(31))).ToString("0.#");
+                    return PitchCorrection.SpeedMs(value, PitchCorrection.ModeAt(Get(PitchCorrection.ModeParameter))).ToString("0.#");
                 case 10: return PitchCorrection.KeyName(PitchCorrection.KeyIndex(value));
-                case 31: return PitchCorrection.ShortModeNames[(int)PitchCorrection.ModeAt(value)];
-                case 32: return PitchCorrection.NoteName(PitchCorrection.GuideAt(value));
-                case 40: switch (SpectralNoise.ModeAt(value)) { case SpectralNoise.Mode.Restore: return "Restaur";
+                case PitchCorrection.ModeParameter: return PitchCorrection.ShortModeNames[(int)PitchCorrection.ModeAt(value)];
+                case PitchCorrection.GuideParameter: return PitchCorrection.NoteName(PitchCorrection.GuideAt(value));
+                case SpectralNoise.ModeParameter: switch (SpectralNoise.ModeAt(value)) { case SpectralNoise.Mode.Restore: return "Restaur";
                     case SpectralNoise.Mode.Automatic: return "Auto"; default: return "Class"; }
-                case 33: return VocalEngine.InputDb(value).ToString("+0.0;-0.0;0.0");
-                case 34: case 35: case 36: case 38: case 39: return VocalEngine.ToneHz(id, value).ToString("0");
+                case VocalEngine.InputParameter: return VocalEngine.InputDb(value).ToString("+0.0;-0.0;0.0");
+                case VocalEngine.BodyFreq: case VocalEngine.PresenceFreq: case VocalEngine.EssFreq: case VocalEngine.ResonanceFreq: case VocalEngine.AirFreq: return VocalEngine.ToneHz(id, value).ToString("0");
                 default: return (100f * value).ToString("0");
             }
         }
@@ -571,15 +573,15 @@ namespace ZenraNor {
         static string Unit(int id) {
             switch (id) {
                 case 0: return "Hz";
-                case 3: case 4: case 23: case 24: return "dB";
-                case 6: case 11: case 12: case 13: return "";
-                case 25: return "dB";
-                case 9: case 26: case 27: return "ms";
-                case 10: case 16: case 18: case 31: case 32: case 40: return "";
-                case 20: return "s";
-                case 22: return "cents";
-                case 33: return "dB";
-                case 34: case 35: case 36: case 38: case 39: return "Hz";
+                case 3: case 4: case VocalEngine.BodyParameter: case VocalEngine.PresenceParameter: return "dB";
+                case 6: case VocalEngine.LevelParameter: case PitchCorrection.AutoParameter: case VocalEngine.PeakParameter: return "";
+                case VocalEngine.ExpandParameter: return "dB";
+                case 9: case VocalEngine.AttackParameter: case VocalEngine.ReleaseParameter: return "ms";
+                case 10: case MixEffects.Division: case MixEffects.Sync: case PitchCorrection.ModeParameter: case PitchCorrection.GuideParameter: case SpectralNoise.ModeParameter: return "";
+                case MixEffects.Decay: return "s";
+                case PitchCorrection.ToleranceParameter: return "cents";
+                case VocalEngine.InputParameter: return "dB";
+                case VocalEngine.BodyFreq: case VocalEngine.PresenceFreq: case VocalEngine.EssFreq: case VocalEngine.ResonanceFreq: case VocalEngine.AirFreq: return "Hz";
                 default: return "%";
             }
         }
@@ -588,7 +590,7 @@ namespace ZenraNor {
             float value = Get(id);
             // Expansion at zero returns a bare "OFF", without the " dB" that Display + Unit would
             // add.
-            if (id == 25 && value == 0) return "OFF";
+            if (id == VocalEngine.ExpandParameter && value == 0) return "OFF";
             return Display(id, value) + " " + Unit(id);
         }
 
